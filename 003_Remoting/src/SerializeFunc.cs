@@ -1,0 +1,9 @@
+namespace Remoting
+{
+    /// <summary>
+    /// Method used for serializing request/response classes
+    /// </summary>
+    /// <param name="obj"></param>
+    /// <returns></returns>
+    public delegate byte[] SerializeFunc(object obj);
+}

@@ -1,0 +1,30 @@
+using MagHubShared.SessionSyncState;
+using MessagePack;
+using MsgPack.Serialization;
+using System.Diagnostics.CodeAnalysis;
+using System.Reflection;
+
+namespace MagHubShared.Messaging.Messages.HubMessages
+{
+    [SuppressMessage("Minor Code Smell", "S1104:Fields should not have public accessibility", Justification = "Required for MessagePack (Deserialization/ObfuScramble)")]
+    [Obfuscation(ApplyToMembers = true)]
+    [MessagePackObject]
+    public class SentinelConnectionHandshakeResponse
+    {
+        [Key(0)]
+        [MessagePackMember(0)]
+        public StreamConnectionResult ConnectionResult { get; set; }
+
+        [Key(1)]
+        [MessagePackMember(1)]
+        public long SentinelID { get; set; }
+
+        [Key(2)]
+        [MessagePackMember(2)]
+        public SentinelSessionSyncState[] SessionSyncStates { get; set; }
+
+        [Key(3)]
+        [MessagePackMember(3)]
+        public byte[] AdditionalData { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Reflection;
+using MessagePack;
+using MsgPack.Serialization;
+
+namespace MagHubShared.Messaging.Messages.HubMessages
+{
+    [SuppressMessage("Minor Code Smell", "S1104:Fields should not have public accessibility", Justification = "Required for MessagePack (De-)Serialization/ObfuScramble")]
+    [Obfuscation(ApplyToMembers = true)]
+    [MagHubMessageType(MagHubMessageRootType.HubMessage, 9)]
+    [MessagePackObject]
+    public class VersionUpdateMessage : IHubMessage
+    {
+        [MessagePackMember(0)]
+        [Key(0)]
+        public string Version { get; set; }
+
+        [MessagePackMember(1)]
+        [Key(1)]
+        public string VersionLegacy { get; set; }
+    }
+}

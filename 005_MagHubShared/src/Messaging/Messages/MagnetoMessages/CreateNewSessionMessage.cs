@@ -1,0 +1,57 @@
+using System.Reflection;
+using MessagePack;
+using MsgPack.Serialization;
+
+namespace MagHubShared.Messaging.Messages.MagnetoMessages
+{
+    [Obfuscation(ApplyToMembers = true)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)1)]
+    [MessageDescription("create new session")]
+    [MessagePackObject]
+    public class CreateNewSessionMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession
+    {
+        [MessagePackMember(0)]
+        [Key(0)]
+        public long SentinelID { get; set; }
+
+        [MessagePackMember(1)]
+        [Key(1)]
+        public long SessionID { get; set; }
+
+        [MessagePackMember(2)]
+        [Key(2)]
+        public string RequestUniqueID { get; set; }
+
+        [MessagePackMember(3)]
+        [Key(3)]
+        public string MagnetoUniqueID { get; set; }
+
+        [MessagePackMember(4)]
+        [Key(4)]
+        public string TargetDescription { get; set; }
+
+        [MessagePackMember(5)]
+        [Key(5)]
+        public uint TraceInterval { get; set; }
+
+        [MessagePackMember(6)]
+        [Key(6)]
+        public string ConfigID { get; set; }
+
+        [MessagePackMember(7)]
+        [Key(7)]
+        public string ConfigJson { get; set; }
+
+        [MessagePackMember(8)]
+        [Key(8)]
+        public string GenericPacketType { get; set; }
+
+        [MessagePackMember(9)]
+        [Key(9)]
+        public string TargetCloudConnectAccountId { get; set; }
+        
+        [MessagePackMember(10)]
+        [Key(10)]
+        public string SessionUniqueId { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Reflection;
+using MessagePack;
+using MsgPack.Serialization;
+
+namespace MagHubShared.Messaging.Messages.MagnetoMessages
+{
+    [Obfuscation(ApplyToMembers = true)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)5)]
+    [MessageDescription("update trace interval")]
+    [MessagePackObject]
+    public class TraceIntervalMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession
+    {
+        [MessagePackMember(0)]
+        [Key(0)]
+        public long SentinelID { get; set; }
+
+        [MessagePackMember(1)]
+        [Key(1)]
+        public long SessionID { get; set; }
+
+        [MessagePackMember(2)]
+        [Key(2)]
+        public uint Interval { get; set; }
+    }
+}
