@@ -72,7 +72,7 @@ namespace Remoting
         private readonly BlockingCollection<InboxItem> _inbox = new BlockingCollection<InboxItem>();
         private readonly BlockingCollection<Func<Task>> _messageDispatcherQueue = new BlockingCollection<Func<Task>>();
         private readonly CancellationTokenSource _cancelToken = new CancellationTokenSource();
-        private readonly TaskCompletionSource<HandshakeResponse> _handshakeTaskResult = new TaskCompletionSource<HandshakeResponse>();
+        private readonly TaskCompletionSource<HandshakeResponse> _handshakeTaskResult = new TaskCompletionSource<HandshakeResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public BasicTcpClient(APIInfo apiInfo)
         {
@@ -367,7 +367,7 @@ namespace Remoting
                                 if (services != null && services.Any())
                                 {
                                     var dispatched = false;
-                                    foreach (Remotable service in services.Where(s => msg.Type == MessageType.InvokeResult || msg.Type == MessageType.InvokeEvent || s.IsWaitingForMessage(msg)))
+                                    foreach (Remotable service in services.Where(s => msg.Type == MessageType.Response || msg.Type == MessageType.InvokeEvent || s.IsWaitingForMessage(msg)))
                                     {
                                         dispatched = true;
                                         service.ReceivedMessage(msg);
@@ -478,7 +478,7 @@ namespace Remoting
             {
 
             }
-            ConnectionChangedEvent?.Invoke(this, wasForceful ? ConnectionState.Disconnected : ConnectionState.DisconnectedGracefully);
+            ConnectionChangedEvent?.Invoke(this, wasForceful ? ConnectionState.ForcefullyDisconnected : ConnectionState.GracefullyDisconnected);
         }
 
 

@@ -300,7 +300,9 @@ namespace Remoting
         {
             while (_clients.Count > 0)
             {
-                RemoveClient(_clients.Values.FirstOrDefault());
+                // a client's reader may remove it at the same moment, so walk a snapshot
+                foreach (var client in _clients.Values)
+                    RemoveClient(client);
             }
         }
 
@@ -351,7 +353,7 @@ namespace Remoting
         void InitHandshake(int clientID)
         {
             if(SocketEventOccured != null)
-                SocketEventOccured(SocketEventType.General, "Init Handshake", 0);
+                SocketEventOccured(SocketEventType.General, "Init Handshake", 0, 0);
             SendMessageAsync(clientID, (byte[])null, TransportDirective.Handshake);
         }
 
