@@ -17,8 +17,9 @@ namespace Examples
                 case "strings": return StringsExample.Run(rest);
                 case "resources": return ResourcesExample.Run(rest);
                 case "remoting": return await RemotingExample.Run(rest);
+                case "config": return ConfigExample.Run(rest);
                 default:
-                    Console.Error.WriteLine("usage: strings <Name>... | resources [path] | remoting <a> <b> [port]");
+                    Console.Error.WriteLine("usage: strings <Name>... | resources [path] | remoting <a> <b> [port] | config \"<link>\"");
                     return 2;
             }
         }

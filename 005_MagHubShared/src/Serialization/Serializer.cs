@@ -4,6 +4,7 @@ using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using MessagePack;
+using MessagePackSerializer = MessagePack.MessagePackSerializer;
 using MagHubShared.Messaging;
 
 namespace MagHubShared.Serialization

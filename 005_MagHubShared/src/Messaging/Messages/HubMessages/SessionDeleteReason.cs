@@ -1,0 +1,9 @@
+namespace MagHubShared.Messaging.Messages.HubMessages
+{
+    /// <summary>
+    /// Why a session was deleted
+    /// </summary>
+    public enum SessionDeleteReason
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MagHubShared.SessionSyncState
+{
+    /// <summary>
+    /// The trace status of a session
+    /// </summary>
+    public enum TraceStatusEnum
+    {
+    }
+}
