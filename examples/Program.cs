@@ -18,8 +18,9 @@ namespace Examples
                 case "resources": return ResourcesExample.Run(rest);
                 case "remoting": return await RemotingExample.Run(rest);
                 case "config": return ConfigExample.Run(rest);
+                case "sentinel": return await SentinelExample.Run(rest);
                 default:
-                    Console.Error.WriteLine("usage: strings <Name>... | resources [path] | remoting <a> <b> [port] | config \"<link>\"");
+                    Console.Error.WriteLine("usage: strings <Name>... | resources [path] | remoting <a> <b> [port] | config \"<link>\" | sentinel \"<link>\"");
                     return 2;
             }
         }
