@@ -40,7 +40,6 @@ namespace Backend.Tests
 
     public sealed class MagHubClientTests : IDisposable
     {
-        static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
         const string Id = "ybndrfg8", Key = "ejkmcpqx";
 
         readonly List<IDisposable> _disposables = new List<IDisposable>();
@@ -55,15 +54,6 @@ namespace Backend.Tests
                 client.Close();
             foreach (var disposable in _disposables)
                 disposable.Dispose();
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         static MagHubConfigUrl Link(string key, params int[] ports) =>
@@ -88,12 +78,12 @@ namespace Backend.Tests
 
         async Task<(Hub, SentinelClient)> ConnectedAsync(TimeSpan? heartbeat = null, SentinelInfo info = null)
         {
-            int port = FreePort();
+            int port = Waits.FreePort();
             var hub = StartHub(port);
             var client = NewClient(Link(Key, port), heartbeat, info);
             var established = Signal(h => client.ConnectionStateChanged += s => { if (s == MagHubClientConnectionState.ConnectionEstablished) h(); });
             client.StartConnectionMaintainer();
-            await Within(established);
+            await Waits.Within(established);
             return (hub, client);
         }
 
@@ -104,33 +94,20 @@ namespace Backend.Tests
             return done.Task;
         }
 
-        static async Task<T> Within<T>(Task<T> task) => await task.WaitAsync(Wait);
-        static async Task Within(Task task) => await task.WaitAsync(Wait);
-
-        static async Task Until(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow + Wait;
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
-                await Task.Delay(20);
-            }
-        }
-
         async Task<T> HubGets<T>()
         {
             T found = default;
-            await Until(() => (found = _hubReceived.OfType<T>().FirstOrDefault()) != null);
+            await Waits.Until(() => (found = _hubReceived.OfType<T>().FirstOrDefault()) != null);
             return found;
         }
 
-        static Task MaintainerStopped(SentinelClient client) => Until(() =>
+        static Task MaintainerStopped(SentinelClient client) => Waits.Until(() =>
             typeof(SentinelClient).GetField("_connectionMaintainerTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client) is Task t && t.IsCompleted);
 
         [Fact]
         public async Task ConnectionMaintainerConnects()
         {
-            int port = FreePort();
+            int port = Waits.FreePort();
             StartHub(port);
             var client = NewClient(Link(Key, port));
             var states = new ConcurrentQueue<MagHubClientConnectionState>();
@@ -138,7 +115,7 @@ namespace Backend.Tests
             var established = Signal(h => client.ConnectionEstablishedAsync += () => { h(); return Task.CompletedTask; });
 
             client.StartConnectionMaintainer();
-            await Within(established);
+            await Waits.Within(established);
 
             Assert.Equal(new[] { MagHubClientConnectionState.AttemptingConnection, MagHubClientConnectionState.ConnectionEstablished }, states);
             Assert.Equal(1, client.SentinelID);
@@ -148,14 +125,14 @@ namespace Backend.Tests
         [Fact]
         public async Task WrongKeyIsRejectedAndRetried()
         {
-            int port = FreePort();
+            int port = Waits.FreePort();
             StartHub(port);
             var client = NewClient(Link("ejkmcpqy", port));
             var reasons = new ConcurrentQueue<StreamConnectionResult>();
             client.ConnectionRejected += reasons.Enqueue;
 
             client.StartConnectionMaintainer();
-            await Until(() => reasons.Count >= 2);
+            await Waits.Until(() => reasons.Count >= 2);
 
             Assert.All(reasons, r => Assert.Equal(StreamConnectionResult.InvalidCredentials, r));
             Assert.Equal("Unknown agent id or key", client.LastConnectionErrorMessage);
@@ -167,7 +144,7 @@ namespace Backend.Tests
         [InlineData(StreamConnectionResult.MagHubIsShuttingDown)]
         public async Task HubGoingAwayEndsTheRetrying(StreamConnectionResult answer)
         {
-            int port = FreePort();
+            int port = Waits.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -190,7 +167,7 @@ namespace Backend.Tests
 
             client.StartConnectionMaintainer();
 
-            Assert.Equal(answer, await Within(rejected.Task));
+            Assert.Equal(answer, await Waits.Within(rejected.Task));
             await MaintainerStopped(client);
             Assert.Equal(1, connections);
             Assert.Equal(MagHubClientConnectionState.NotConnected, client.ConnectionState);
@@ -199,18 +176,18 @@ namespace Backend.Tests
         [Fact]
         public async Task MissingHubMovesToTheNextServerAndConnectsOnceItIsUp()
         {
-            int missing = FreePort(), later = FreePort();
+            int missing = Waits.FreePort(), later = Waits.FreePort();
             var client = NewClient(Link(Key, missing, later));
             var failed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             client.ContextException += (ex, silent) => failed.TrySetResult(true);
             var established = Signal(h => client.ConnectionStateChanged += s => { if (s == MagHubClientConnectionState.ConnectionEstablished) h(); });
 
             client.StartConnectionMaintainer();
-            await Within(failed.Task);
+            await Waits.Within(failed.Task);
             Assert.Equal(new Uri($"http://127.0.0.1:{later}/"), client.HubEndPoint);
             StartHub(later);
 
-            await Within(established);
+            await Waits.Within(established);
             Assert.Equal(new Uri($"http://127.0.0.1:{later}/"), client.HubEndPoint);
             client.FailHubCurrentEndpoint();
             Assert.Equal(new Uri($"http://127.0.0.1:{missing}/"), client.HubEndPoint);
@@ -229,7 +206,7 @@ namespace Backend.Tests
 
             client.SendSentinelNetworkInterfaceData("req-1");
             client.SendSentinelNetworkInterfaceData();
-            await Until(() => _hubReceived.OfType<SentinelNetworkInterfaceDataResult>().Count() == 2);
+            await Waits.Until(() => _hubReceived.OfType<SentinelNetworkInterfaceDataResult>().Count() == 2);
             var results = _hubReceived.OfType<SentinelNetworkInterfaceDataResult>().ToList();
             Assert.Equal("req-1", results[0].RequestId);
             Assert.True(Guid.TryParse(results[1].RequestId, out _));
@@ -245,7 +222,7 @@ namespace Backend.Tests
             await client.SendOutboundMessage(new SendDataCommandResultsMessage { RequestId = "sent" });
             Assert.Equal("sent", (await HubGets<SendDataCommandResultsMessage>()).RequestId);
 
-            var offline = NewClient(Link(Key, FreePort()));
+            var offline = NewClient(Link(Key, Waits.FreePort()));
             Assert.False(await (Task<bool>)offline.SendOutboundMessage(new CommandResultsMessage()));
         }
 
@@ -265,12 +242,12 @@ namespace Backend.Tests
             await hub.SendAsync(new CloseMessage { SentinelID = 1, SessionID = 7 });
             await hub.SendLineAsync("BetaEndedMessage {\"Message\":\"over\"}");
 
-            Assert.Equal("3.0", (await Within(peeked)).Version);
-            Assert.Equal("3.0", (await Within(awaited)).Version);
-            Assert.Equal(7, (await Within(closed.Task)).SessionID);
-            await Until(() => received.Count == 4);
+            Assert.Equal("3.0", (await Waits.Within(peeked)).Version);
+            Assert.Equal("3.0", (await Waits.Within(awaited)).Version);
+            Assert.Equal(7, (await Waits.Within(closed.Task)).SessionID);
+            await Waits.Until(() => received.Count == 4);
             Assert.Equal(new[] { "2.9", "3.0" }, received.OfType<VersionUpdateMessage>().Select(m => m.Version));
-            await Until(() => _contextExceptions.Any(e => e.Message.Contains("BetaEndedMessage was not handled")));
+            await Waits.Until(() => _contextExceptions.Any(e => e.Message.Contains("BetaEndedMessage was not handled")));
         }
 
         [Fact]
@@ -278,13 +255,13 @@ namespace Backend.Tests
         {
             var (hub, client) = await ConnectedAsync(TimeSpan.FromMilliseconds(300));
             Assert.Equal(TimeSpan.FromMilliseconds(300), (await HubGets<SetHeartbeatIntervalMessage>()).Interval);
-            await Until(() => _hubReceived.OfType<HeartbeatPongMessage>().Count() >= 3);
+            await Waits.Until(() => _hubReceived.OfType<HeartbeatPongMessage>().Count() >= 3);
             Assert.Equal(1, client.SentinelID);
 
             var reconnected = Signal(h => client.ConnectionStateChanged += s => { if (s == MagHubClientConnectionState.ConnectionEstablished) h(); });
             hub.SendHeartbeats = false;
 
-            await Within(reconnected);
+            await Waits.Within(reconnected);
             Assert.Equal(2, client.SentinelID);
             Assert.Contains(_contextExceptions, e => e is TimeoutException);
         }
@@ -292,7 +269,7 @@ namespace Backend.Tests
         [Fact]
         public async Task SyncStatesAreReplacedBySessionAndFound()
         {
-            var client = NewClient(Link(Key, FreePort()));
+            var client = NewClient(Link(Key, Waits.FreePort()));
             SentinelSessionSyncState[] updated = null;
             client.SyncStatesUpdatedAsync += states => { updated = states; return Task.CompletedTask; };
 
@@ -316,8 +293,8 @@ namespace Backend.Tests
 
             client.Close();
 
-            await Within(closed);
-            await Within(hubSawClose);
+            await Waits.Within(closed);
+            await Waits.Within(hubSawClose);
             await MaintainerStopped(client);
             Assert.Equal(0, hub.AgentCount);
             Assert.False(client.IsConnected);

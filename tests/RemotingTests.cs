@@ -87,8 +87,6 @@ namespace Backend.Tests
     /// </summary>
     public sealed class RemotingHost : IDisposable
     {
-        static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
         static RemotingHost()
         {
             RemotableBase.ServerExceptionFormatter = ex => JsonConvert.SerializeObject(new[] { ex.GetType().Name, ex.Message });
@@ -103,7 +101,7 @@ namespace Backend.Tests
 
         public readonly BasicTcpServer Server = new BasicTcpServer(new APIInfo("2.0", 2, 1), "2.0");
         public readonly ShapesService Service;
-        public readonly int Port = FreePort();
+        public readonly int Port = Waits.FreePort();
         readonly List<BasicTcpClient> _clients = new List<BasicTcpClient>();
 
         public RemotingHost()
@@ -120,7 +118,7 @@ namespace Backend.Tests
                 _clients.Add(client);
                 try
                 {
-                    await client.Connect("127.0.0.1", Port).WaitAsync(Wait);
+                    await client.Connect("127.0.0.1", Port).WaitAsync(TimeSpan.FromSeconds(15));
                     return client;
                 }
                 catch (SocketException) when (attempt < 50)
@@ -134,27 +132,6 @@ namespace Backend.Tests
         {
             var client = await ConnectAsync();
             return new Shapes(client.GetSingletonServiceIDByName(nameof(IShapesService)), client);
-        }
-
-        public static async Task<T> Within<T>(Task<T> task) => await task.WaitAsync(Wait);
-
-        public static async Task Until(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow + Wait;
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
-                await Task.Delay(20);
-            }
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()
@@ -209,10 +186,10 @@ namespace Backend.Tests
             var shapes = await _host.ConnectShapesAsync();
 
             Assert.Equal(5, shapes.Call<int>("Add", 2, 3));
-            Assert.Equal(9, await RemotingHost.Within(shapes.CallAsync<int>("Add", 4, 5)));
-            Assert.Equal("corner at 7,8", await RemotingHost.Within(shapes.CallAsync<string>("DescribeAsync", "corner", new Point { X = 7, Y = 8 })));
+            Assert.Equal(9, await Waits.Within(shapes.CallAsync<int>("Add", 4, 5)));
+            Assert.Equal("corner at 7,8", await Waits.Within(shapes.CallAsync<string>("DescribeAsync", "corner", new Point { X = 7, Y = 8 })));
 
-            var missing = await Assert.ThrowsAsync<RemoteException>(() => RemotingHost.Within(shapes.CallAsync<int>("NoSuchMethod")));
+            var missing = await Assert.ThrowsAsync<RemoteException>(() => Waits.Within(shapes.CallAsync<int>("NoSuchMethod")));
             Assert.Equal("Exception: Method [NoSuchMethod]: could not be found.", missing.Message);
         }
 
@@ -220,7 +197,7 @@ namespace Backend.Tests
         public async Task ServiceExceptionReachesTheCallerThroughTheFormatters()
         {
             var shapes = await _host.ConnectShapesAsync();
-            var error = await Assert.ThrowsAsync<RemoteException>(() => RemotingHost.Within(shapes.CallAsync<int>("Fail", "no shapes")));
+            var error = await Assert.ThrowsAsync<RemoteException>(() => Waits.Within(shapes.CallAsync<int>("Fail", "no shapes")));
             Assert.Equal("InvalidOperationException: no shapes", error.Message);
         }
 
@@ -234,14 +211,14 @@ namespace Backend.Tests
             _host.Server.SocketEventOccured += (type, text, bytes, items) => { if (type == SocketEventType.SendingMessage && text == "Moved") Interlocked.Increment(ref sent); };
 
             shapes.Moved += handler;
-            await RemotingHost.Until(() => _host.Service.SubscriberCount("Moved") == 1);
+            await Waits.Until(() => _host.Service.SubscriberCount("Moved") == 1);
             _host.Service.RaiseMoved("square", new Point { X = 1, Y = 2 });
-            var (name, point) = await RemotingHost.Within(received.Task);
+            var (name, point) = await Waits.Within(received.Task);
             Assert.Equal("square", name);
             Assert.Equal((1, 2), (point.X, point.Y));
 
             shapes.Moved -= handler;
-            await RemotingHost.Until(() => _host.Service.SubscriberCount("Moved") == 0);
+            await Waits.Until(() => _host.Service.SubscriberCount("Moved") == 0);
             int before = sent;
             _host.Service.RaiseMoved("circle", new Point());
             Assert.Equal(before, sent);
@@ -254,11 +231,11 @@ namespace Backend.Tests
             using var cancel = new CancellationTokenSource();
 
             var call = shapes.CallAsync<int>("Wait", 1, cancel.Token);
-            await RemotingHost.Within(_host.Service.WaitStarted.Task);
+            await Waits.Within(_host.Service.WaitStarted.Task);
             cancel.Cancel();
 
-            Assert.True(await RemotingHost.Within(_host.Service.WaitCancelled.Task));
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => RemotingHost.Within(call));
+            Assert.True(await Waits.Within(_host.Service.WaitCancelled.Task));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Waits.Within(call));
         }
 
         [Fact]
@@ -280,13 +257,13 @@ namespace Backend.Tests
             var disconnected = new TaskCompletionSource<ClientInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
             _host.Server.ClientDisconnectedEvent += info => disconnected.TrySetResult(info);
             shapes.Moved += (name, point) => { };
-            await RemotingHost.Until(() => _host.Service.SubscriberCount("Moved") == 1);
+            await Waits.Until(() => _host.Service.SubscriberCount("Moved") == 1);
 
             client.Disconnect();
 
             Assert.Equal(new[] { ConnectionState.GracefullyDisconnected }, states);
             Assert.False(client.IsConnected);
-            Assert.Equal(client.HandshakeResponse.ClientID, (await RemotingHost.Within(disconnected.Task)).ID);
+            Assert.Equal(client.HandshakeResponse.ClientID, (await Waits.Within(disconnected.Task)).ID);
             Assert.Equal(0, _host.Service.SubscriberCount("Moved"));
         }
 
