@@ -118,7 +118,7 @@ namespace Backend.Tests
                 _clients.Add(client);
                 try
                 {
-                    await client.Connect("127.0.0.1", Port).WaitAsync(TimeSpan.FromSeconds(15));
+                    await Waits.Within(client.Connect("127.0.0.1", Port));
                     return client;
                 }
                 catch (SocketException) when (attempt < 50)
@@ -183,9 +183,14 @@ namespace Backend.Tests
         [Fact]
         public async Task CallsCarryArgumentsContractsAndReturnValues()
         {
-            var shapes = await _host.ConnectShapesAsync();
+            // a blocking call right after connecting, off any synchronization context, as a console caller makes it
+            var shapes = await Waits.Within(Task.Run(async () =>
+            {
+                var connected = await _host.ConnectShapesAsync();
+                Assert.Equal(5, connected.Call<int>("Add", 2, 3));
+                return connected;
+            }));
 
-            Assert.Equal(5, shapes.Call<int>("Add", 2, 3));
             Assert.Equal(9, await Waits.Within(shapes.CallAsync<int>("Add", 4, 5)));
             Assert.Equal("corner at 7,8", await Waits.Within(shapes.CallAsync<string>("DescribeAsync", "corner", new Point { X = 7, Y = 8 })));
 
