@@ -50,7 +50,8 @@ namespace Backend.Tests
 
     public class MagHubConfigUrlTests
     {
-        const string Link = "pingplotter://maghub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqx&server=http://127.0.0.1:5081";
+        static readonly string Scheme = new Uri(MagHubConfigUrl.ENABLE_CONTROLLER_COMMAND).Scheme;
+        static readonly string Link = Scheme + "://maghub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqx&server=http://127.0.0.1:5081";
 
         [Fact]
         public void CreatedLinkParsesBack()
@@ -72,23 +73,24 @@ namespace Backend.Tests
 
         [Theory]
         [InlineData("http://maghub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqx&server=http://127.0.0.1:5081")]
-        [InlineData("pingplotter://hub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqx&server=http://127.0.0.1:5081")]
-        [InlineData("pingplotter://maghub/?mode=sentinel&id=ybndrfg8&server=http://127.0.0.1:5081")]
-        [InlineData("pingplotter://maghub/?mode=other&id=ybndrfg8&key=ejkmcpqx&server=http://127.0.0.1:5081")]
-        [InlineData("pingplotter://maghub/?mode=sentinel&id=ybndrfg0&key=ejkmcpqx&server=http://127.0.0.1:5081")]
-        [InlineData("pingplotter://maghub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqv&server=http://127.0.0.1:5081")]
-        [InlineData("pingplotter://maghub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqx&server=ftp://127.0.0.1:5081")]
+        [InlineData("{0}://hub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqx&server=http://127.0.0.1:5081")]
+        [InlineData("{0}://maghub/?mode=sentinel&id=ybndrfg8&server=http://127.0.0.1:5081")]
+        [InlineData("{0}://maghub/?mode=other&id=ybndrfg8&key=ejkmcpqx&server=http://127.0.0.1:5081")]
+        [InlineData("{0}://maghub/?mode=sentinel&id=ybndrfg0&key=ejkmcpqx&server=http://127.0.0.1:5081")]
+        [InlineData("{0}://maghub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqv&server=http://127.0.0.1:5081")]
+        [InlineData("{0}://maghub/?mode=sentinel&id=ybndrfg8&key=ejkmcpqx&server=ftp://127.0.0.1:5081")]
+        [InlineData("{0}://maghub/?mode=sentinel&id=ybndrfg8ejkm&key=&server=http://127.0.0.1:5081")]
         [InlineData("")]
         public void TryParseRefusesBadLinks(string link)
         {
-            Assert.False(MagHubConfigUrl.TryParse(link, out var config));
+            Assert.False(MagHubConfigUrl.TryParse(string.Format(link, Scheme), out var config));
             Assert.Null(config);
         }
 
         [Fact]
         public void TryParseSkipsServersThatAreNotHttp()
         {
-            Assert.True(MagHubConfigUrl.TryParse("pingplotter://maghub/?mode=magneto&id=YBNDRFG8&key=ejkmcpqx&server=ftp://a&addl_servers=ws://b;https://c", out var config));
+            Assert.True(MagHubConfigUrl.TryParse(Scheme + "://maghub/?mode=magneto&id=YBNDRFG8&key=ejkmcpqx&server=ftp://a&addl_servers=ws://b;https://c", out var config));
             Assert.Equal(new[] { new Uri("https://c/") }, config.MagHubServers);
             Assert.Equal("ybndrfg8", config.UniqueID);
         }

@@ -170,7 +170,7 @@ namespace MagHubShared
             // parse query parts
             var queryParams = uri.Query.TrimStart('?')
                 .Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(s => s.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries))
+                .Select(s => s.Split(new[] { '=' }, 2))
                 .ToDictionary(parts => parts[0], parts => Uri.UnescapeDataString(parts[1]));
             // A missing parameter leaves its variable null. A repeated parameter name makes the
             // ToDictionary call above throw.
