@@ -26,6 +26,21 @@ namespace Backend.Tests
         public int Y { get; set; }
     }
 
+    /// <summary>
+    /// A contract of API 2 alone, so that version 2 has a serializer, which carries IPoint
+    /// </summary>
+    [Contract(2)]
+    public interface ISize
+    {
+        [Member(1)] int Width { get; set; }
+    }
+
+    [ConstructClass(ConstructType.All)]
+    public class Size : ISize
+    {
+        public int Width { get; set; }
+    }
+
     public interface IShapesService
     {
         event Action<string, IPoint> Moved;
@@ -128,9 +143,9 @@ namespace Backend.Tests
             }
         }
 
-        public async Task<Shapes> ConnectShapesAsync()
+        public async Task<Shapes> ConnectShapesAsync(APIInfo apiInfo = null)
         {
-            var client = await ConnectAsync();
+            var client = await ConnectAsync(apiInfo);
             return new Shapes(client.GetSingletonServiceIDByName(nameof(IShapesService)), client);
         }
 
@@ -196,6 +211,16 @@ namespace Backend.Tests
 
             var missing = await Assert.ThrowsAsync<RemoteException>(() => Waits.Within(shapes.CallAsync<int>("NoSuchMethod")));
             Assert.Equal("Exception: Method [NoSuchMethod]: could not be found.", missing.Message);
+
+            // a second proxy of the same service on the same client: each gets its own reply
+            var second = new Shapes(shapes.ContractID, shapes.Transport);
+            Assert.Equal(3, await Waits.Within(second.CallAsync<int>("Add", 1, 2)));
+            Assert.Equal(11, await Waits.Within(shapes.CallAsync<int>("Add", 5, 6)));
+
+            // a contract of version 1 on a connection negotiated at API 2
+            var atApi2 = await _host.ConnectShapesAsync(new APIInfo("1.0", 2, 1));
+            Assert.Equal(2, ((BasicTcpClient)atApi2.Transport).NegotiatedAPI);
+            Assert.Equal("edge at 3,4", await Waits.Within(atApi2.CallAsync<string>("DescribeAsync", "edge", new Point { X = 3, Y = 4 })));
         }
 
         [Fact]

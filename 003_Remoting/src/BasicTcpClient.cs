@@ -367,7 +367,7 @@ namespace Remoting
                                 if (services != null && services.Any())
                                 {
                                     var dispatched = false;
-                                    foreach (Remotable service in services.Where(s => msg.Type == MessageType.Response || msg.Type == MessageType.InvokeEvent || s.IsWaitingForMessage(msg)))
+                                    foreach (Remotable service in services.Where(s => msg.Type == MessageType.InvokeFunction || msg.Type == MessageType.InvokeEvent || s.IsWaitingForMessage(msg)))
                                     {
                                         dispatched = true;
                                         service.ReceivedMessage(msg);

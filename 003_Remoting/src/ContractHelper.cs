@@ -143,7 +143,10 @@ namespace Remoting
                 {
                     var ifaceVersion = ifaceKVP.Value;
                     if (ifaceVersion.Version < versionInfo.Version)
+                    {
                         versionInfo.Types.Add(ifaceVersion.Type);
+                        _registerdTypes[versionInfo.Version + "_" + ifaceKVP.Key] = ifaceVersion.Type;
+                    }
                 }
                 versionInfo.Serializer = new Serializer(versionInfo, _subTypes, _registerdTypes, surrogateClasses);
             }
