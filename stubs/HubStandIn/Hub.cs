@@ -131,9 +131,8 @@ namespace HubStandIn
             {
                 while (_agents.ContainsKey(sentinelID) && SendHeartbeats)
                 {
+                    await readerWriter.WriteMessageAsync(new HeartbeatMessage { Timestamp = DateTime.UtcNow }, _stopping.Token);
                     await Task.Delay(interval, _stopping.Token);
-                    if (SendHeartbeats)
-                        await readerWriter.WriteMessageAsync(new HeartbeatMessage { Timestamp = DateTime.UtcNow }, _stopping.Token);
                 }
             }
             catch (Exception)
