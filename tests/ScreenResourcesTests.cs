@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using System.Threading.Tasks;
 using ScreenResources;
@@ -22,11 +23,14 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void MissingPathGivesNull()
+        public async Task MissingPathThrowsUnlessAskedNotTo()
         {
-            Assert.Null(Resources.GetStream("missing.txt"));
-            Assert.Null(Resources.GetString("missing.txt"));
-            Assert.Null(Resources.GetBytes("missing.txt"));
+            Assert.Throws<Exception>(() => Resources.GetStream("missing.txt"));
+            await Assert.ThrowsAsync<Exception>(() => Resources.GetStringAsync("missing.txt"));
+            Assert.Null(Resources.GetStream("missing.txt", false));
+            Assert.Null(Resources.GetString("missing.txt", false));
+            Assert.Null(await Resources.GetStringAsync("missing.txt", false));
+            Assert.Null(Resources.GetBytes("missing.txt", false));
         }
     }
 }

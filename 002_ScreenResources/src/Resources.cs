@@ -63,6 +63,8 @@ namespace ScreenResources
                 }
             }
             // not found
+            if (throwIfNotFound)
+                throw new Exception("Resource not found for: " + path);
             return null;
         }
 
@@ -77,13 +79,13 @@ namespace ScreenResources
             }
         }
 
-        public static Task<string> GetStringAsync(string path, bool throwIfNotFound = true)
+        public static async Task<string> GetStringAsync(string path, bool throwIfNotFound = true)
         {
             using (var s = GetStream(path, throwIfNotFound)) {
                 if (s == null)
                     return null;
                 using (var sr = new StreamReader(s))
-                    return sr.ReadToEndAsync();
+                    return await sr.ReadToEndAsync();
             }
         }
 
