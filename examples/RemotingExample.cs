@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -67,12 +66,8 @@ namespace Examples
             }
             int port = args.Length > 2 ? int.Parse(args[2]) : FreePort();
 
-            // the caller chooses how a service's exception crosses the wire; a synchronous method's comes wrapped
-            RemotableBase.ServerExceptionFormatter = ex =>
-            {
-                ex = ex is TargetInvocationException wrapped ? wrapped.InnerException : ex;
-                return JsonConvert.SerializeObject(new[] { ex.GetType().Name, ex.Message });
-            };
+            // the caller chooses how a service's exception crosses the wire
+            RemotableBase.ServerExceptionFormatter = ex => JsonConvert.SerializeObject(new[] { ex.GetType().Name, ex.Message });
             RemotableBase.ServerExceptionUnformatter = json =>
             {
                 string[] parts = JsonConvert.DeserializeObject<string[]>(json);

@@ -64,6 +64,10 @@ namespace Backend.Tests
 
         public Task<int> Fail(string reason) => Task.FromException<int>(new InvalidOperationException(reason));
 
+        public int Divide(int a, int b) => a / b;
+
+        public Task<T> AskClient<T>(int clientID, string functionName, params object[] args) => DoRemoteFunctionAsync<T>(clientID, functionName, args).Task;
+
         public async Task<int> Wait(int value, CancellationToken token)
         {
             token.Register(() => WaitCancelled.TrySetResult(true));
@@ -89,6 +93,8 @@ namespace Backend.Tests
         public T Call<T>(string functionName, params object[] args) => DoRemoteFunction<T>(functionName, args);
 
         public Task<T> CallAsync<T>(string functionName, params object[] args) => DoRemoteFunctionAsync<T>(functionName, args);
+
+        public int Half(int value) => value % 2 == 0 ? value / 2 : throw new ArgumentException("odd");
 
         public event Action<string, IPoint> Moved
         {
@@ -173,6 +179,8 @@ namespace Backend.Tests
 
             var error = await Assert.ThrowsAsync<Exception>(() => _host.ConnectAsync(new APIInfo("9.0", 9, 5)));
             Assert.Equal("Client/Server versions are incompatible", error.Message);
+            // the refused client closes its connection
+            await Waits.Until(() => _host.Server.ClientCount == 1);
         }
 
         class Negotiator : ServerTransport
@@ -224,11 +232,45 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public async Task ServiceExceptionReachesTheCallerThroughTheFormatters()
+        public async Task ErrorsReachTheCallerThroughTheFormattersBothWays()
         {
             var shapes = await _host.ConnectShapesAsync();
             var error = await Assert.ThrowsAsync<RemoteException>(() => Waits.Within(shapes.CallAsync<int>("Fail", "no shapes")));
             Assert.Equal("InvalidOperationException: no shapes", error.Message);
+            error = await Assert.ThrowsAsync<RemoteException>(() => Waits.Within(shapes.CallAsync<int>("Divide", 1, 0)));
+            Assert.Equal("DivideByZeroException: Attempted to divide by zero.", error.Message);
+
+            // the service calls the client back
+            int clientID = ((BasicTcpClient)shapes.Transport).HandshakeResponse.ClientID;
+            Assert.Equal(2, await Waits.Within(_host.Service.AskClient<int>(clientID, "Half", 4)));
+            error = await Assert.ThrowsAsync<RemoteException>(() => Waits.Within(_host.Service.AskClient<int>(clientID, "Half", 3)));
+            Assert.Equal("ArgumentException: odd", error.Message);
+            error = await Assert.ThrowsAsync<RemoteException>(() => Waits.Within(_host.Service.AskClient<int>(clientID, "NoSuchMethod")));
+            Assert.Equal("Exception: Method [NoSuchMethod]: could not be found.", error.Message);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static WeakReference[] LetGo(string contractID, BasicTcpClient client)
+        {
+            var disposed = new Shapes(contractID, client);
+            disposed.Dispose();
+            var moved = new Shapes(contractID, client);
+            moved.SetTransport(new BasicTcpClient(new APIInfo("1.0", 1, 1)));
+            return new[] { new WeakReference(disposed), new WeakReference(moved) };
+        }
+
+        [Fact]
+        public async Task ProxiesLetGoAreNotKeptAndDoNotStopTheOthers()
+        {
+            var client = await _host.ConnectAsync();
+            var letGo = LetGo(_host.Service.ContractID, client);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.All(letGo, proxy => Assert.False(proxy.IsAlive));
+
+            var shapes = new Shapes(_host.Service.ContractID, client);
+            Assert.Equal(5, await Waits.Within(shapes.CallAsync<int>("Add", 2, 3)));
         }
 
         [Fact]
@@ -278,7 +320,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public async Task DisconnectIsSeenOnBothSidesAndDropsSubscriptions()
+        public async Task DisconnectIsSeenOnBothSidesAndDropsSubscriptionsUntilAReconnect()
         {
             var shapes = await _host.ConnectShapesAsync();
             var client = (BasicTcpClient)shapes.Transport;
@@ -295,6 +337,32 @@ namespace Backend.Tests
             Assert.False(client.IsConnected);
             Assert.Equal(client.HandshakeResponse.ClientID, (await Waits.Within(disconnected.Task)).ID);
             Assert.Equal(0, _host.Service.SubscriberCount("Moved"));
+
+            await Waits.Within(client.Connect("127.0.0.1", _host.Port));
+            Assert.Equal(new[] { ConnectionState.GracefullyDisconnected, ConnectionState.Connected }, states);
+            await Waits.Until(() => _host.Service.SubscriberCount("Moved") == 1);
+            Assert.Equal(5, await Waits.Within(shapes.CallAsync<int>("Add", 2, 3)));
+        }
+
+        [Fact]
+        public async Task DisposeClosesAConnectionWhoseHandshakeNeverCame()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var client = new BasicTcpClient(new APIInfo("1.0", 1, 1));
+                _ = client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+                using var peer = await Waits.Within(listener.AcceptTcpClientAsync());
+
+                client.Dispose();
+                var buffer = new byte[256];
+                while (await Waits.Within(peer.GetStream().ReadAsync(buffer, 0, buffer.Length)) > 0) { }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
@@ -310,6 +378,7 @@ namespace Backend.Tests
 
             var error = Assert.Throws<TypeDeserializationException>(() => serializer.Deserialize("No.Such.Type", new byte[1]));
             Assert.Equal("No.Such.Type", error.UnknownTypeName);
+            Assert.Equal(typeof(IPoint), serializer.TryGetContractType(typeof(Point)));
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace Remoting
         private readonly BlockingCollection<InboxItem> _inbox = new BlockingCollection<InboxItem>();
         private readonly BlockingCollection<Func<Task>> _messageDispatcherQueue = new BlockingCollection<Func<Task>>();
         private readonly CancellationTokenSource _cancelToken = new CancellationTokenSource();
-        private readonly TaskCompletionSource<HandshakeResponse> _handshakeTaskResult = new TaskCompletionSource<HandshakeResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
+        private TaskCompletionSource<HandshakeResponse> _handshakeTaskResult;
 
         public BasicTcpClient(APIInfo apiInfo)
         {
@@ -90,6 +90,7 @@ namespace Remoting
 
         string _host;
         int _port;
+        bool _dispatcherStarted;
         const int HEADER_SIZE = 5;
 
         public void ResetConnection()
@@ -120,13 +121,22 @@ namespace Remoting
                 Disconnect();
             }
 
+            _handshakeTaskResult = new TaskCompletionSource<HandshakeResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
+            bool firstConnect = _host == null;
             _host = host;
             _port = port;
             _serverHost = host.Trim() + ":" + port;
-            Task.Factory.StartNew(MessageSender, TaskCreationOptions.LongRunning);
-            Task.Factory.StartNew(MessageProcessor, TaskCreationOptions.LongRunning);
-            if(!onlyForConnectionVerification)
+            // the workers of an earlier connect go on serving this one
+            if (firstConnect)
+            {
+                Task.Factory.StartNew(MessageSender, TaskCreationOptions.LongRunning);
+                Task.Factory.StartNew(MessageProcessor, TaskCreationOptions.LongRunning);
+            }
+            if(!onlyForConnectionVerification && !_dispatcherStarted)
+            {
+                _dispatcherStarted = true;
                 Task.Factory.StartNew(SetupActionDispatcher, TaskCreationOptions.LongRunning);
+            }
 
             _client = new TcpClient();
             try
@@ -143,12 +153,14 @@ namespace Remoting
                 }
                 return await _handshakeTaskResult.Task;
             }
-            catch (SocketException e)
+            catch (Exception e)
             {
                 //Cached TCP clients might have a expired/closed/invalid connection. Communicate back to calling context that
                 // the connection is invalid and should be removed from cache. That's why rethrow here
+                // A handshake that timed out or was refused ends the same way.
                 _cancelToken.Cancel();
                 Disconnect(true);
+                _client.Dispose();
                 throw;
             }
         }
@@ -361,7 +373,7 @@ namespace Remoting
                                     if (_services.TryGetValue(msg.Contract, out weakServices))
                                     {
                                         //this determines if the underlying object was garbage collected and returns a Remotable if it's still in memory
-                                        services = weakServices.Select(ws => { ws.TryGetTarget(out var target); return target; }).ToList();
+                                        services = weakServices.Select(ws => { ws.TryGetTarget(out var target); return target; }).Where(s => s != null).ToList();
                                     }
                                 }
                                 if (services != null && services.Any())
@@ -499,6 +511,7 @@ namespace Remoting
             _outbox.CompleteAdding();
             _messageDispatcherQueue.CompleteAdding();
             Disconnect();
+            _client?.Dispose();
         }
 
         public void UnregisterRemotable(Remotable service)

@@ -60,7 +60,7 @@ namespace Remoting
             listener.ContinueWith(t => ContextExceptionEvent?.Invoke(this, t.Exception),
                                          TaskContinuationOptions.OnlyOnFaulted);
 
-            Task.Factory.StartNew(async () => { await ServiceMessageDispatcher(); }, TaskCreationOptions.LongRunning)
+            Task.Factory.StartNew(async () => { await ServiceMessageDispatcher(); }, TaskCreationOptions.LongRunning).Unwrap()
                 .ContinueWith(t => ContextExceptionEvent?.Invoke(this, t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
         async Task ServiceMessageDispatcher()
@@ -144,7 +144,7 @@ namespace Remoting
             }
             finally
             {
-                tcpListener.Stop();
+                tcpListener?.Stop();
             }
         }
 
@@ -212,7 +212,7 @@ namespace Remoting
                                         SendMessageAsync(clientInfo.ID, reply);
                                     }
                                 }
-                                else if (msg.Error != null)
+                                else if (msg.Error != null && msg.Type != MessageType.Response)
                                 {
                                     Message reply = Message.CreateResponse(msg, msg.Error);
                                     SendMessageAsync(clientInfo.ID, reply);
@@ -245,6 +245,7 @@ namespace Remoting
                 }
                 catch (IOException ex)
                 {
+                    break;
                 }
                 catch (Exception ex)
                 {
@@ -378,6 +379,8 @@ namespace Remoting
         void SendMessageAsync(int clientID, byte[] bytes, TransportDirective directive)
         {
             var client = GetClientInfo(clientID);
+            if (client == null)
+                return;
             var servicer = _clientSendServicers.GetOrAdd(clientID, (newClientId) => new ClientSendServicer(newClientId, FireSocketEvent, ContextExceptionEvent, RemoveClient));
             var outboxItem = new ServerOutBoxItem(client, bytes, directive);
             servicer.Enqueue(outboxItem);
@@ -435,6 +438,7 @@ namespace Remoting
         public void StopListeningForClients()
         {
             _cancelToken.Cancel();
+            tcpListener?.Stop();
         }
 
         public IReadOnlyDictionary<string, string> GetServiceSingletons()

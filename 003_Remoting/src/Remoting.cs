@@ -324,6 +324,9 @@ namespace Remoting
 		}
 
 		public virtual void SetTransport(IClientTransport transport) {
+			if (_transport != null) {
+				_transport.ConnectionChangedEvent -= OnConnectionChanged;
+			}
 			_transport = transport;
 			_transport.RegisterRemotable(this);
 			_transport.ConnectionChangedEvent += OnConnectionChanged;
@@ -358,6 +361,10 @@ namespace Remoting
 			}
 			catch (Exception e) {
 				ContextExceptionEvent?.Invoke(this, e);
+				// the service waits for an answer to its call, so it gets the error
+				if (message.Type == MessageType.InvokeFunction) {
+					_transport.SendMessageAsync(Message.CreateResponse(message, new RemoteError(e is TargetInvocationException ? e.InnerException : e)));
+				}
 			}
 		}
 
@@ -689,8 +696,9 @@ namespace Remoting
 		#endregion
 
 		public override void Dispose() {
-			if (!IsDisposed) {
-				_transport?.UnregisterRemotable(this);
+			if (!IsDisposed && _transport != null) {
+				_transport.ConnectionChangedEvent -= OnConnectionChanged;
+				_transport.UnregisterRemotable(this);
 			}
 			base.Dispose();
 		}
@@ -1025,8 +1033,8 @@ namespace Remoting
 					// Exceptions inside the service function are pushed into the response data for the definition, unless they're
 					// network errors or something similar. This way a function that returns a value can propagate its exceptions back to
 					// the client function invoked
-					if (ex is AggregateException) {
-						ex = ((AggregateException) ex).InnerException;
+					if (ex is AggregateException || ex is TargetInvocationException) {
+						ex = ex.InnerException;
 					}
 					returnValue = new RemoteError(ex);
 				}
@@ -1043,7 +1051,12 @@ namespace Remoting
 			else if (message.Type == MessageType.Response) {
 				// waitable messages are promises we began waiting for when an AsyncFuncition gets fired.
 				if (_waitableMessages?.TryRemove(message.MessageID, out WaitableMessageBase item) == true) {
-					item.SetResult(message.GetSingleResult());
+					if (message.Error != null) {
+						item.SetException(message.Error.GetException());
+					}
+					else {
+						item.SetResult(message.GetSingleResult());
+					}
 				}
 			}
 			else if (message.Type == MessageType.EventSubscribe) {

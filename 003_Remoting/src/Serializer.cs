@@ -104,7 +104,7 @@ namespace Remoting
         {
             foreach (var interfaceType in objType.GetTypeInfo().GetInterfaces().Where(t => t.GetTypeInfo().IsDefined(typeof(Contract), false)))
             {
-                _constructToInterfaceMap.Add(objType, interfaceType);
+                _constructToInterfaceMap[objType] = interfaceType;
                 return interfaceType;
             }
             return null;
