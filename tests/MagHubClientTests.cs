@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using HubStandIn;
@@ -171,6 +172,37 @@ namespace Backend.Tests
             await MaintainerStopped(client);
             Assert.Equal(1, connections);
             Assert.Equal(MagHubClientConnectionState.NotConnected, client.ConnectionState);
+        }
+
+        [Fact]
+        public async Task WrapperKeepsMessagesWholeAndEndsItsWaits()
+        {
+            int port = Waits.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            _disposables.Add(listener);
+            var accepted = Task.Run(async () => (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket);
+            var wrapper = new WebSocketSharpClientWrapper();
+            await Waits.Within(wrapper.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None));
+            var server = await Waits.Within(accepted);
+
+            await wrapper.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("hel")), WebSocketMessageType.Text, false, CancellationToken.None);
+            await wrapper.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("lo")), WebSocketMessageType.Text, true, CancellationToken.None);
+            var (sent, text) = await Waits.Within(server.ReceiveStringMessageAsync());
+            Assert.Equal((WebSocketMessageType.Text, "hello"), (sent.MessageType, text));
+
+            // the server closes first: closing after it returns, and the close is read
+            await Waits.Within(server.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None));
+            await Waits.Until(() => wrapper.State == WebSocketState.Closed);
+            await Waits.Within(wrapper.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None));
+            var buffer = new ArraySegment<byte>(new byte[16]);
+            Assert.Equal(WebSocketMessageType.Close, (await Waits.Within(wrapper.ReceiveAsync(buffer, CancellationToken.None))).MessageType);
+
+            // an abort ends a receive that waits
+            var waiting = wrapper.ReceiveAsync(buffer, CancellationToken.None);
+            wrapper.Abort();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Waits.Within(waiting));
         }
 
         [Fact]

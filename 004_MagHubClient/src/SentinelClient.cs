@@ -211,7 +211,7 @@ namespace MagHubClient
                 _connectionCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(
                                                         _sentinelClientShuttingDownToken.Token);
                 var connectionClosedTcs = new TaskCompletionSource<object>();
-                _sentinelClientShuttingDownToken.Token.Register(()=> connectionClosedTcs.TrySetResult(null));
+                using CancellationTokenRegistration shutdownRegistration = _sentinelClientShuttingDownToken.Token.Register(()=> connectionClosedTcs.TrySetResult(null));
                 
                 try
                 {
@@ -285,6 +285,8 @@ namespace MagHubClient
                     catch (Exception ex)
                     {
                         ContextException?.Invoke(ex, true);
+                        // an established connection is closed before the next one is made
+                        _sentinelConnection?.Close();
                         continue;
                     }
                     //Indicate completion of ConnectionEstablished only after all handlers complete

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System.IO;
+using System.Text;
 
 namespace MagHubClient
 {
@@ -14,6 +15,7 @@ namespace MagHubClient
 		BufferBlock<SocketSharpReceiveResult> _recvBufferBlock;
 		SocketSharpReceiveResult _pendingResult;
 		int _pendingOffset;
+		MemoryStream _pendingSend;
 
 		private class SocketSharpReceiveResult {
 			public WebSocketReceiveResult WebSocketReceiveResult { get; set; }
@@ -160,11 +162,25 @@ namespace MagHubClient
 
 		public override async Task SendAsync(ArraySegment<byte> buffer, WebSocketMessageType messageType, bool endOfMessage, CancellationToken cancellationToken)
 		{
+			// websocket-sharp sends whole messages, so the fragments of one are gathered until its last
+			if (!endOfMessage || _pendingSend != null)
+			{
+				_pendingSend = _pendingSend ?? new MemoryStream();
+				_pendingSend.Write(buffer.Array, buffer.Offset, buffer.Count);
+				if (!endOfMessage)
+					return;
+				buffer = new ArraySegment<byte>(_pendingSend.ToArray());
+				_pendingSend = null;
+			}
 			using (MemoryStream memStream = new MemoryStream(buffer.Array, buffer.Offset, buffer.Count, false)) {
 				TaskCompletionSource<Boolean> sendTcs = new TaskCompletionSource<Boolean>();
-				cancellationToken.Register(() => sendTcs.TrySetCanceled());
-				_socket.SendAsync(memStream, buffer.Count, (completed) => sendTcs.TrySetResult(completed));
-				await sendTcs.Task;
+				using CancellationTokenRegistration registration = cancellationToken.Register(() => sendTcs.TrySetCanceled());
+				if (messageType == WebSocketMessageType.Text)
+					_socket.SendAsync(Encoding.UTF8.GetString(buffer.Array, buffer.Offset, buffer.Count), (completed) => sendTcs.TrySetResult(completed));
+				else
+					_socket.SendAsync(memStream, buffer.Count, (completed) => sendTcs.TrySetResult(completed));
+				if (!await sendTcs.Task)
+					throw new WebSocketException("The message could not be sent");
 			}
 		}
 
@@ -182,6 +198,9 @@ namespace MagHubClient
 			_socket.OnClose += closeHandler;
 			try
 			{
+				// the connection has already ended, and its close event has come and gone
+				if (_state == WebSocketState.Closed || _state == WebSocketState.Aborted)
+					return;
 				_socket.CloseAsync((ushort)closeStatus, statusDescription);
 				await closeTcs.Task;
 			}
@@ -206,6 +225,8 @@ namespace MagHubClient
 				((IDisposable)_socket).Dispose();
 				_socket = null;
 			}
+			// a receive that waits ends, as no close event will come for it
+			_recvBufferBlock.Complete();
 		}
 	}
 }

@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Net.WebSockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -124,17 +125,30 @@ namespace WebSocketSharp
         /// </summary>
         public void SendAsync(Stream stream, int length, Action<bool> completed)
         {
+            var bytes = new byte[length];
+            int read = 0;
+            while (read < length)
+                read += stream.Read(bytes, read, length - read);
+            Send(bytes, WebSocketMessageType.Binary, completed);
+        }
+
+        /// <summary>
+        /// Sends the string as one text message and reports whether it was sent
+        /// </summary>
+        public void SendAsync(string data, Action<bool> completed)
+        {
+            Send(Encoding.UTF8.GetBytes(data), WebSocketMessageType.Text, completed);
+        }
+
+        void Send(byte[] bytes, WebSocketMessageType type, Action<bool> completed)
+        {
             Task.Run(async () =>
             {
                 bool sent = false;
                 await _sendLock.WaitAsync();
                 try
                 {
-                    var bytes = new byte[length];
-                    int read = 0;
-                    while (read < length)
-                        read += stream.Read(bytes, read, length - read);
-                    await _socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, CancellationToken.None);
+                    await _socket.SendAsync(new ArraySegment<byte>(bytes), type, true, CancellationToken.None);
                     sent = true;
                 }
                 catch (Exception ex)
