@@ -108,9 +108,12 @@ namespace Backend.Tests
         [Fact]
         public async Task ConnectionMaintainerConnects()
         {
-            int port = Waits.FreePort();
-            StartHub(port);
-            var client = NewClient(Link(Key, port));
+            // a hub server whose address has a path
+            var link = MagHubConfigUrl.Create(MagHubConfigMode.Sentinel, Id, Key, new[] { new Uri($"http://127.0.0.1:{Waits.FreePort()}/hub") });
+            var hub = new Hub(link, TextWriter.Null);
+            hub.Start();
+            _disposables.Add(hub);
+            var client = NewClient(link);
             var states = new ConcurrentQueue<MagHubClientConnectionState>();
             client.ConnectionStateChanged += states.Enqueue;
             var established = Signal(h => client.ConnectionEstablishedAsync += () => { h(); return Task.CompletedTask; });

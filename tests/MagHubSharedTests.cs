@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Reactive.Subjects;
 using System.Text;
 using System.Threading;
@@ -56,7 +57,7 @@ namespace Backend.Tests
         [Fact]
         public void CreatedLinkParsesBack()
         {
-            var servers = new[] { new Uri("http://127.0.0.1:5081/"), new Uri("https://hub.example.org:8443/") };
+            var servers = new[] { new Uri("http://127.0.0.1:5081/"), new Uri("https://hub.example.org:8443/agents") };
             var config = MagHubConfigUrl.Create(MagHubConfigMode.AutoSentinel, "ybndrfg8", "ejkmcpqx", servers);
 
             Assert.Equal(config.ToUri().OriginalString, config.ToString());
@@ -114,6 +115,7 @@ namespace Backend.Tests
         public void MagnetoLinksAndTheActivationCommandAreRecognised()
         {
             Assert.True(MagHubConfigUrl.IsMagnetoConfigOrActivationUrl(Link.Replace("sentinel", "magneto")));
+            Assert.True(MagHubConfigUrl.IsMagnetoConfigOrActivationUrl(Link.Replace("sentinel", "magneto") + "&flag"));
             Assert.True(MagHubConfigUrl.IsMagnetoConfigOrActivationUrl(MagHubConfigUrl.ENABLE_CONTROLLER_COMMAND + "?x=1"));
             Assert.False(MagHubConfigUrl.IsMagnetoConfigOrActivationUrl(Link));
             Assert.False(MagHubConfigUrl.IsMagnetoConfigOrActivationUrl(MagHubConfigUrl.ENABLE_CONTROLLER_COMMAND.ToUpperInvariant()));
@@ -150,6 +152,23 @@ namespace Backend.Tests
             Assert.Null(serializer.Pack(null));
             Assert.Null(serializer.Pack(typeof(CloseMessage), null));
             Assert.Null(serializer.Unpack<CloseMessage>((byte[])null));
+        }
+
+        [Fact]
+        public void BothSerializersKeepEveryMember()
+        {
+            // the member-attribute serializer; on net10.0 only its reflection-based flavor runs, which it keeps internal
+            var context = new MsgPack.Serialization.SerializationContext();
+            var flavor = typeof(MsgPack.Serialization.SerializationContext).GetProperty("EmitterFlavor", BindingFlags.NonPublic | BindingFlags.Instance);
+            flavor.SetValue(context, Enum.Parse(flavor.PropertyType, "ReflectionBased"));
+            var details = new ClientDetailsMessage { UniqueID = "u", Version = "2.0", ServiceRunning = true, MachineID = "m", MachineName = "box", ClientDetails = "{}" };
+            var byMembers = context.GetSerializer<ClientDetailsMessage>();
+            var copy = byMembers.UnpackSingleObject(byMembers.PackSingleObject(details));
+            Assert.Equal(("u", "2.0", true, "m", "box", "{}"), (copy.UniqueID, copy.Version, copy.ServiceRunning, copy.MachineID, copy.MachineName, copy.ClientDetails));
+
+            var accepted = new LndRequestAcceptedMessage { SentinelID = 3, RequestGuid = "g", MagnetoUniqueID = "mu" };
+            var read = Serializer.Instance.Unpack<LndRequestAcceptedMessage>(context.GetSerializer<LndRequestAcceptedMessage>().PackSingleObject(accepted));
+            Assert.Equal((3L, "g", "mu"), (read.SentinelID, read.RequestGuid, read.MagnetoUniqueID));
         }
 
         [Fact]
@@ -273,18 +292,36 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void StatsBucketKeepsOneBucketPerPeriod()
+        public async Task StatsBucketKeepsOneBucketPerPeriod()
         {
             var stats = new StatsBucket();
-            var bucket = stats.GetCurrentBucket();
+            StatsBucket bucket;
+            // on a machine whose clock is not on UTC
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT-5");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                bucket = stats.GetCurrentBucket();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             Assert.Same(bucket, stats.GetCurrentBucket());
             Assert.Single(stats.statBuckets);
             Assert.Equal(0, bucket.BucketTime.Ticks % TimeSpan.FromMinutes(1).Ticks);
+            Assert.InRange(DateTime.UtcNow - bucket.BucketTime, TimeSpan.Zero, TimeSpan.FromMinutes(1));
 
             bucket.SetStat("sent", 4);
             bucket.SetStat("sent", 5);
             Assert.Equal(5, bucket.GetStat("sent"));
             Assert.Equal(0, bucket.GetStat("missing"));
+
+            // threads that share the current bucket
+            await Waits.Within(Task.Run(() => Parallel.For(0, 4, t => { for (int i = 0; i < 20000; i++) bucket.SetStat(t + ":" + i, i); })));
+            Assert.Equal(80000, Enumerable.Range(0, 4).Sum(t => Enumerable.Range(0, 20000).Count(i => bucket.GetStat(t + ":" + i) == i)));
         }
 
         [Fact]

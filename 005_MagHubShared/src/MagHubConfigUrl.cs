@@ -171,8 +171,8 @@ namespace MagHubShared
             var queryParams = uri.Query.TrimStart('?')
                 .Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => s.Split(new[] { '=' }, 2))
-                .ToDictionary(parts => parts[0], parts => Uri.UnescapeDataString(parts[1]));
-            // A missing parameter leaves its variable null. A repeated parameter name makes the
+                .ToDictionary(parts => parts[0], parts => parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : null);
+            // A missing parameter, or one without '=', leaves its variable null. A repeated parameter name makes the
             // ToDictionary call above throw.
             string modeStr;
             queryParams.TryGetValue("mode", out modeStr);
@@ -197,7 +197,7 @@ namespace MagHubShared
             {
                 if (uri2.Scheme == "http" || uri2.Scheme == "https")
                 {
-                    serverUris.Add(new UriBuilder(uri2.Scheme, uri2.Host, uri2.Port).Uri);
+                    serverUris.Add(new UriBuilder(uri2.Scheme, uri2.Host, uri2.Port, uri2.AbsolutePath).Uri);
                 }
             }
             if (!string.IsNullOrEmpty(addlServers))
@@ -209,7 +209,7 @@ namespace MagHubShared
                     {
                         if (uri3.Scheme == "http" || uri3.Scheme == "https")
                         {
-                            serverUris.Add(new UriBuilder(uri3.Scheme, uri3.Host, uri3.Port).Uri);
+                            serverUris.Add(new UriBuilder(uri3.Scheme, uri3.Host, uri3.Port, uri3.AbsolutePath).Uri);
                         }
                     }
                 }

@@ -36,7 +36,7 @@ namespace MagHubShared
         {
             // Example: with the default one-minute size (600,000,000 ticks), every moment within
             // the same minute gives the same number.
-            return (DateTime.Now.Ticks / BucketSize.Ticks) - initialTimeBucketOffset;
+            return (DateTime.UtcNow.Ticks / BucketSize.Ticks) - initialTimeBucketOffset;
         }
 
         public StatsBucket GetCurrentBucket()
@@ -71,14 +71,18 @@ namespace MagHubShared
 
         public void SetStat(string key, long val)
         {
-            _stats[key] = val;
+            lock (syncObj)
+                _stats[key] = val;
         }
 
         public long GetStat(string key)
         {
             // A missing key reads as 0.
-            _stats.TryGetValue(key, out long val);
-            return val;
+            lock (syncObj)
+            {
+                _stats.TryGetValue(key, out long val);
+                return val;
+            }
         }
     }
 }

@@ -77,7 +77,7 @@ namespace HubStandIn
 
         private async Task ServeAgent(HttpListenerContext context)
         {
-            if (!context.Request.IsWebSocketRequest || context.Request.Url.AbsolutePath != "/sentinel")
+            if (!context.Request.IsWebSocketRequest || context.Request.Url.AbsolutePath != _config.MagHubServers[0].AbsolutePath.TrimEnd('/') + "/sentinel")
             {
                 context.Response.StatusCode = 404;
                 context.Response.Close();

@@ -44,7 +44,7 @@ namespace MagHubShared.ClientConnection
         }
 
         /// <summary>
-        /// Opens the WebSocket to the hub's /sentinel path and reads the hub's handshake. A refusal
+        /// Opens the WebSocket to the sentinel path under the hub's address and reads the hub's handshake. A refusal
         /// throws ClientRejectedException.
         /// </summary>
         public async Task<SentinelConnectionHandshakeResponse> Connect(Uri hubEndPoint, Func<Uri, CancellationToken, Task<WebSocket>> webSocketFactory)
@@ -52,7 +52,7 @@ namespace MagHubShared.ClientConnection
             var builder = new UriBuilder(hubEndPoint)
             {
                 Scheme = hubEndPoint.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
-                Path = "/sentinel"
+                Path = hubEndPoint.AbsolutePath.TrimEnd('/') + "/sentinel"
             };
             builder.SetQuery(new Dictionary<string, string>
             {

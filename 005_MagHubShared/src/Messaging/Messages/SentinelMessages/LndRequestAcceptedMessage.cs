@@ -17,7 +17,7 @@ namespace MagHubShared.Messaging.Messages.SentinelMessages
         [Key(1)]
         public string RequestGuid { get; set; }
 
-        [MessagePackMember(3)]
+        [MessagePackMember(2)]
         [Key(2)]
         public string MagnetoUniqueID { get; set; }
     }
