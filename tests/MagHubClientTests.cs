@@ -60,9 +60,9 @@ namespace Backend.Tests
         static MagHubConfigUrl Link(string key, params int[] ports) =>
             MagHubConfigUrl.Create(MagHubConfigMode.Sentinel, Id, key, ports.Select(p => new Uri($"http://127.0.0.1:{p}/")).ToArray());
 
-        Hub StartHub(int port)
+        Hub StartHub(MagHubConfigUrl link)
         {
-            var hub = new Hub(Link(Key, port), TextWriter.Null);
+            var hub = new Hub(link, TextWriter.Null);
             hub.MessageReceived += (sentinelID, message) => _hubReceived.Enqueue(message);
             hub.Start();
             _disposables.Add(hub);
@@ -80,7 +80,7 @@ namespace Backend.Tests
         async Task<(Hub, SentinelClient)> ConnectedAsync(TimeSpan? heartbeat = null, SentinelInfo info = null)
         {
             int port = Waits.FreePort();
-            var hub = StartHub(port);
+            var hub = StartHub(Link(Key, port));
             var client = NewClient(Link(Key, port), heartbeat, info);
             var established = Signal(h => client.ConnectionStateChanged += s => { if (s == MagHubClientConnectionState.ConnectionEstablished) h(); });
             client.StartConnectionMaintainer();
@@ -110,9 +110,7 @@ namespace Backend.Tests
         {
             // a hub server whose address has a path
             var link = MagHubConfigUrl.Create(MagHubConfigMode.Sentinel, Id, Key, new[] { new Uri($"http://127.0.0.1:{Waits.FreePort()}/hub") });
-            var hub = new Hub(link, TextWriter.Null);
-            hub.Start();
-            _disposables.Add(hub);
+            StartHub(link);
             var client = NewClient(link);
             var states = new ConcurrentQueue<MagHubClientConnectionState>();
             client.ConnectionStateChanged += states.Enqueue;
@@ -130,7 +128,7 @@ namespace Backend.Tests
         public async Task WrongKeyIsRejectedAndRetried()
         {
             int port = Waits.FreePort();
-            StartHub(port);
+            StartHub(Link(Key, port));
             var client = NewClient(Link("ejkmcpqy", port));
             var reasons = new ConcurrentQueue<StreamConnectionResult>();
             client.ConnectionRejected += reasons.Enqueue;
@@ -220,7 +218,7 @@ namespace Backend.Tests
             client.StartConnectionMaintainer();
             await Waits.Within(failed.Task);
             Assert.Equal(new Uri($"http://127.0.0.1:{later}/"), client.HubEndPoint);
-            StartHub(later);
+            StartHub(Link(Key, later));
 
             await Waits.Within(established);
             Assert.Equal(new Uri($"http://127.0.0.1:{later}/"), client.HubEndPoint);
