@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)4)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 4)]
     [MessageDescription("close session")]
     [MessagePackObject]
     public class CloseMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)1)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 1)]
     [MessageDescription("create new session")]
     [MessagePackObject]
     public class CreateNewSessionMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)8)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 8)]
     [MessageDescription("view local network discovery devices")]
     [MessagePackObject]
     public class LndRequestMessage : IMagnetoMessageForSentinel

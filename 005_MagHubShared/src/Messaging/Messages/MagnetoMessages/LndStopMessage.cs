@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)9)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 9)]
     [MessageDescription("stop local network discovery")]
     [MessagePackObject]
     public class LndStopMessage : IMagnetoMessageForSentinel

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)3)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 3)]
     [MessageDescription("pause session")]
     [MessagePackObject]
     public class PauseMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)6)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 6)]
     [MessageDescription("update settings")]
     [MessagePackObject]
     public class SetSettingsMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)2)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 2)]
     [MessageDescription("start session")]
     [MessagePackObject]
     public class StartMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession

@@ -6,7 +6,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)7)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 7)]
     [MessagePackObject]
     public class SyncSessionRequestMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, (byte)5)]
+    [MagHubMessageType(MagHubMessageRootType.MagnetoMessage, 5)]
     [MessageDescription("update trace interval")]
     [MessagePackObject]
     public class TraceIntervalMessage : IMagnetoMessageForSentinel, IMagnetoMessageForSession

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)21)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 21)]
     [MessagePackObject]
     public class AutoUpdateProgressMessage
     {

@@ -7,7 +7,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)7)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 7)]
     [MessagePackObject]
     public class BatchUpdateMessage : ILowPriorityMessage
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)19)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 19)]
     [MessagePackObject]
     public class CommandResultsMessage : IResultMessage
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)8)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 8)]
     [MessagePackObject]
     public class CreateNewSessionResultMessage
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)20)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 20)]
     [MessagePackObject]
     public class GetMissingSessionDataMessage
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)22)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 22)]
     [MessagePackObject]
     public class HeartbeatPongMessage
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)10)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 10)]
     [MessagePackObject]
     public class LndDataMessage
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)9)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 9)]
     [MessagePackObject]
     public class LndRequestAcceptedMessage
     {

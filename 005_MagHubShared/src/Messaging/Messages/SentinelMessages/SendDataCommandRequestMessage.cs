@@ -6,7 +6,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)25)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 25)]
     [MessagePackObject]
     public class SendDataCommandRequestMessage
     {

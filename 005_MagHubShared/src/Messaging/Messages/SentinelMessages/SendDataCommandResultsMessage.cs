@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)26)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 26)]
     [MessagePackObject]
     public class SendDataCommandResultsMessage : IResultMessage
     {

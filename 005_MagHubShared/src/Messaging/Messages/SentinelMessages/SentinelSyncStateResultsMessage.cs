@@ -6,7 +6,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)18)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 18)]
     [MessagePackObject]
     public class SentinelSyncStateResultsMessage
     {

@@ -6,7 +6,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)11)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 11)]
     [MessagePackObject]
     public class SetHeartbeatIntervalMessage
     {

@@ -5,7 +5,7 @@ using MsgPack.Serialization;
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
     [Obfuscation(ApplyToMembers = true)]
-    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, (byte)17)]
+    [MagHubMessageType(MagHubMessageRootType.SentinelMessage, 17)]
     [MessagePackObject]
     public class SidekickTargetLookupResultMessage
     {
