@@ -18,7 +18,7 @@ namespace Remoting
 	[Obfuscation(ApplyToMembers = true)]
 	public class HandshakeRequest
 	{
-		public int RemotingVersion = 1;
+		public int RemotingVersion = Globals.RemotingVersion;
 		public string AppVersion;
 		public string PeerDescription;
 		public int APIVersion;

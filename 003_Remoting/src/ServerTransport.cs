@@ -11,7 +11,7 @@ namespace Remoting
         {
             var reply = new HandshakeResponse();
             reply.NegotiatedAPI = 0;
-            if (handshake.RemotingVersion == 1)
+            if (handshake.RemotingVersion == Globals.RemotingVersion)
             {
                 int clientAPIVersion = handshake.APIVersion;
                 int clientLowestAPIVersion = handshake.LowestAPIVersion;

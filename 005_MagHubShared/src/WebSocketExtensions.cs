@@ -11,9 +11,9 @@ namespace MagHubShared
     public static class WebSocketExtensions
     {
         /// <summary>
-        /// 0x2800 is 10240 bytes, the same as the default for the other receive helpers.
+        /// The default size in bytes of the receive buffer.
         /// </summary>
-        const int BUFFER_SIZE = 0x2800;
+        const int BUFFER_SIZE = 10240;
 
         /// <summary>
         /// A non-binary frame, including Close, returns default(T) together with the result so the
@@ -68,7 +68,7 @@ namespace MagHubShared
         /// For a single-frame message the segment points into the receive buffer. For more frames
         /// the data is copied out with ToArray.
         /// </summary>
-        public static async Task<(WebSocketReceiveResult, ArraySegment<byte>)> ReceiveBinaryMessageAsync(this WebSocket webSocket, CancellationToken cancelToken = default, int bufferSize = 10240)
+        public static async Task<(WebSocketReceiveResult, ArraySegment<byte>)> ReceiveBinaryMessageAsync(this WebSocket webSocket, CancellationToken cancelToken = default, int bufferSize = BUFFER_SIZE)
         {
             MemoryStream ms = null;
 
@@ -104,7 +104,7 @@ namespace MagHubShared
         /// Frames are joined before decoding, so a multi-byte character split across frames still
         /// decodes whole. The encoding defaults to UTF-8.
         /// </summary>
-        public static async Task<(WebSocketReceiveResult, string)> ReceiveStringMessageAsync(this WebSocket webSocket, Encoding encoding = default, CancellationToken cancelToken = default, int bufferSize = 10240)
+        public static async Task<(WebSocketReceiveResult, string)> ReceiveStringMessageAsync(this WebSocket webSocket, Encoding encoding = default, CancellationToken cancelToken = default, int bufferSize = BUFFER_SIZE)
         {
             MemoryStream ms = null;
             encoding = encoding ?? Encoding.UTF8;
