@@ -70,8 +70,7 @@ namespace Remoting
             while (!_cancelToken.IsCancellationRequested)
             {
                 await semaphore.WaitAsync(_cancelToken.Token);
-                var item = await _serviceMessageQueue.ReceiveAsync(_cancelToken.Token);
-                var action = item;
+                var action = await _serviceMessageQueue.ReceiveAsync(_cancelToken.Token);
                 Task callNextTask = Task.Run(async () =>
                 {
                     await action.service.OnMessageReceived(action.client, action.message, action.cancelSource?.Token ?? default);
@@ -243,7 +242,7 @@ namespace Remoting
                         }
                     }
                 }
-                catch (IOException ex)
+                catch (IOException)
                 {
                     break;
                 }
@@ -355,7 +354,7 @@ namespace Remoting
         {
             if(SocketEventOccured != null)
                 SocketEventOccured(SocketEventType.General, "Init Handshake", 0, 0);
-            SendMessageAsync(clientID, (byte[])null, TransportDirective.Handshake);
+            SendMessageAsync(clientID, null, TransportDirective.Handshake);
         }
 
         BasicClientInfo GetClientInfo(int clientID)

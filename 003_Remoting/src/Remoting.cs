@@ -981,7 +981,6 @@ namespace Remoting
                 // invoke function
                 object returnValue = null;
 
-                var myType = GetType();
 				try {
 					MethodInfo method = GetInvokableMethod(message.FunctionName);
 					if (method != null) {

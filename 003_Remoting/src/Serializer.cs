@@ -149,8 +149,7 @@ namespace Remoting
         }
         public byte[] Serialize(object obj)
         {
-            string typeName = string.Empty;
-            return Serialize(obj, out typeName);
+            return Serialize(obj, out _);
         }
 
         public object Deserialize(string typeName, byte[] bytes)

@@ -45,7 +45,7 @@ namespace MagHubClient
         public event Action<Exception, bool> ContextException;
         public event Func<CloseMessage, Task> SentinelSessionClosedAsync;
         public event Func<SentinelSessionSyncState[], Task> SyncStatesUpdatedAsync;
-        public event Action<MagHubShared.StreamConnectionResult> ConnectionRejected;
+        public event Action<StreamConnectionResult> ConnectionRejected;
 
         /// <summary>
         /// Occurs when the socket connection is established AND the sentinel 
@@ -279,7 +279,7 @@ namespace MagHubClient
                         if (_heartbeatInterval != null)
                         {
                             connection.MessageReaderWriter.Timeout = TimeSpan.FromMilliseconds(_heartbeatInterval.Value.TotalMilliseconds * 1.25);
-                            connection.SendMessage(new SetHeartbeatIntervalMessage() { Interval = (TimeSpan)_heartbeatInterval });
+                            connection.SendMessage(new SetHeartbeatIntervalMessage() { Interval = _heartbeatInterval.Value });
                         }
                     }
                     catch (Exception ex)
@@ -321,7 +321,7 @@ namespace MagHubClient
             {
                 Timestamp = DateTime.UtcNow,
                 UniqueID = this.SentinelUniqueID,
-                Platform = (MagHubShared.Messaging.Messages.HubMessages.ClientPlatform)(byte)details.Platform,
+                Platform = (ClientPlatform)details.Platform,
                 ServiceRunning = details.ServiceRunning,
                 Version = details.Version,
                 MachineID = details.MachineID,

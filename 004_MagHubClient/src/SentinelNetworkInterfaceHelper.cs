@@ -166,8 +166,7 @@ namespace MagHubClient {
 				.Select(gw => gw.Address)
 				.ToList();
 
-			string result = formatIpAddresses(ipv4Addresses, ipv6Addresses);
-			return result;
+			return formatIpAddresses(ipv4Addresses, ipv6Addresses);
 		}
 
 		private static string GetAdapterIPForInterface(NetworkInterface networkInterface) {
@@ -180,8 +179,7 @@ namespace MagHubClient {
 				.Select(ua => ua.Address)
 				.ToList();
 
-			string result = formatIpAddresses(ipv4Addresses, ipv6Addresses);
-			return result;
+			return formatIpAddresses(ipv4Addresses, ipv6Addresses);
 		}
 	}
 }

@@ -120,7 +120,7 @@ namespace MagHubClient
 				WebSocketReceiveResult = new WebSocketReceiveResult(e.RawData.Length, e.IsBinary ? WebSocketMessageType.Binary : WebSocketMessageType.Text, true)
 			};
 
-			bool posted = _recvBufferBlock.Post(rcvResult);
+			_recvBufferBlock.Post(rcvResult);
 		}
 
 		private void Socket_OnError(object sender, WebSocketSharp.ErrorEventArgs e)

@@ -109,7 +109,7 @@ namespace MagHubShared
             return
                 source.Select(
                     (TSource t) =>
-                        Observable.Start(() => selector((TSource)t))
+                        Observable.Start(() => selector(t))
                             .Catch((Exception ex) =>
                             {
                                 exceptionHandler?.Invoke(ex);
