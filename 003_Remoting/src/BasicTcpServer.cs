@@ -91,7 +91,7 @@ namespace Remoting
                 tasks.TryAdd(callNextTask, (action.service.GetMemberName(nameof(ServiceMessageDispatcher)) + ":" + action.message.FunctionName, action.message.Contract + "_" + action.message.MessageID.ToString()));
                 foreach (var d in tasks)
                 {
-                    if (d.Key.IsCompleted && tasks.TryRemove(d.Key, out var item2) && _serviceCancellations.TryRemove(item2.cancelToken, out var tokenSource))
+                    if (d.Key.IsCompleted && tasks.TryRemove(d.Key, out var finishedTaskInfo) && _serviceCancellations.TryRemove(finishedTaskInfo.cancelToken, out var tokenSource))
                     {
                         tokenSource.Dispose();
                     }

@@ -41,9 +41,9 @@ namespace Remoting
         {
             InvokeCallback(arg1, arg2, arg3);
         }
-        public void Args4(object arg1, object arg2, object arg3, object args4)
+        public void Args4(object arg1, object arg2, object arg3, object arg4)
         {
-            InvokeCallback(arg1, arg2, arg3, args4);
+            InvokeCallback(arg1, arg2, arg3, arg4);
         }
 
         Task InvokeCallbackAsync(params object[] args)
@@ -68,9 +68,9 @@ namespace Remoting
         {
             return InvokeCallbackAsync(arg1, arg2, arg3);
         }
-        public Task Args4Async(object arg1, object arg2, object arg3, object args4)
+        public Task Args4Async(object arg1, object arg2, object arg3, object arg4)
         {
-            return InvokeCallbackAsync(arg1, arg2, arg3, args4);
+            return InvokeCallbackAsync(arg1, arg2, arg3, arg4);
         }
     }
 }

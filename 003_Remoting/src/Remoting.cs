@@ -1076,12 +1076,12 @@ namespace Remoting
 
 		protected void SubscribeClient(string eventName,
 			int clientID) {
-			var entery = _eventSubscriptions.GetOrAdd(eventName, new ClientSubscriptions(eventName));
-			if (entery == null)
+			var entry = _eventSubscriptions.GetOrAdd(eventName, new ClientSubscriptions(eventName));
+			if (entry == null)
 			{
 				throw new Exception($"null subscriptions for {eventName}, {clientID}");
 			}
-			entery?.Add(clientID);
+			entry?.Add(clientID);
 		}
 
 		public override void Dispose() {

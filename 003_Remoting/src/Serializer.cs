@@ -84,15 +84,15 @@ namespace Remoting
 
         public Type GetVersionType(string typeName, int version)
         {
-            var isArray = typeName.IndexOf("[]");
-            if (isArray > 0)
+            var arrayMarkerIndex = typeName.IndexOf("[]");
+            if (arrayMarkerIndex > 0)
             {
                 typeName = typeName.Replace("[]", "");
             }
             var versionedTypeName = version.ToString() + "_" + typeName;
             Type type = null;
             _registerdTypes?.TryGetValue(versionedTypeName, out type);
-            if (isArray > 0 && type != null)
+            if (arrayMarkerIndex > 0 && type != null)
             {
                 type = Array.CreateInstance(type, 0).GetType();
             }

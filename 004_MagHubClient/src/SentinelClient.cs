@@ -138,9 +138,9 @@ namespace MagHubClient
                     object message = await _messageInbox.ReceiveAsync();
                     var messageHandled = _bufferBlockInjector.ReleaseAwaitersAndPossiblyHandle(message);
 
-                    if (message is CloseMessage r && SentinelSessionClosedAsync != null)
+                    if (message is CloseMessage closeMessage && SentinelSessionClosedAsync != null)
                     {
-                        await SentinelSessionClosedAsync(r);
+                        await SentinelSessionClosedAsync(closeMessage);
                         messageHandled = true;
                     }
 

@@ -97,11 +97,11 @@ namespace MagHubClient
 		{
 			_state = e.WasClean ? WebSocketState.Closed : WebSocketState.Aborted;
 
-			WebSocketCloseStatus cs = e.WasClean ? WebSocketCloseStatus.NormalClosure : WebSocketCloseStatus.EndpointUnavailable;
+			WebSocketCloseStatus closeStatus = e.WasClean ? WebSocketCloseStatus.NormalClosure : WebSocketCloseStatus.EndpointUnavailable;
 
 			SocketSharpReceiveResult rcvResult = new SocketSharpReceiveResult
 			{
-				WebSocketReceiveResult = new WebSocketReceiveResult(0, WebSocketMessageType.Close, true, cs,e.Reason)
+				WebSocketReceiveResult = new WebSocketReceiveResult(0, WebSocketMessageType.Close, true, closeStatus, e.Reason)
 			};
 
 			_recvBufferBlock.Post(rcvResult);

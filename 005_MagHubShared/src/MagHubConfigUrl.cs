@@ -192,24 +192,24 @@ namespace MagHubShared
             // Server entries that fail to parse or are not http/https are skipped silently.
             // Parsing fails only when none are left.
             var serverUris = new List<Uri>();
-            Uri uri2;
-            if (Uri.TryCreate(server, UriKind.Absolute, out uri2))
+            Uri serverUri;
+            if (Uri.TryCreate(server, UriKind.Absolute, out serverUri))
             {
-                if (uri2.Scheme == "http" || uri2.Scheme == "https")
+                if (serverUri.Scheme == "http" || serverUri.Scheme == "https")
                 {
-                    serverUris.Add(new UriBuilder(uri2.Scheme, uri2.Host, uri2.Port, uri2.AbsolutePath).Uri);
+                    serverUris.Add(new UriBuilder(serverUri.Scheme, serverUri.Host, serverUri.Port, serverUri.AbsolutePath).Uri);
                 }
             }
             if (!string.IsNullOrEmpty(addlServers))
             {
                 foreach (var addlServerUrl in addlServers.Split(';').Where(str => !string.IsNullOrEmpty(str)))
                 {
-                    Uri uri3;
-                    if (Uri.TryCreate(addlServerUrl, UriKind.Absolute, out uri3))
+                    Uri addlServerUri;
+                    if (Uri.TryCreate(addlServerUrl, UriKind.Absolute, out addlServerUri))
                     {
-                        if (uri3.Scheme == "http" || uri3.Scheme == "https")
+                        if (addlServerUri.Scheme == "http" || addlServerUri.Scheme == "https")
                         {
-                            serverUris.Add(new UriBuilder(uri3.Scheme, uri3.Host, uri3.Port, uri3.AbsolutePath).Uri);
+                            serverUris.Add(new UriBuilder(addlServerUri.Scheme, addlServerUri.Host, addlServerUri.Port, addlServerUri.AbsolutePath).Uri);
                         }
                     }
                 }
@@ -251,11 +251,11 @@ namespace MagHubShared
 
         public static bool IsMagnetoConfigOrActivationUrl(string url)
         {
-            MagHubConfigUrl mhc;
-            MagHubConfigUrl.TryParse(url, out mhc);
+            MagHubConfigUrl config;
+            MagHubConfigUrl.TryParse(url, out config);
             // A null url throws in StartsWith. The config check ignores case, but the activation
             // prefix is matched case-sensitively.
-            return (mhc != null && mhc.Mode == MagHubConfigMode.Magneto) || url.StartsWith(MagHubConfigUrl.ENABLE_CONTROLLER_COMMAND, StringComparison.Ordinal);
+            return (config != null && config.Mode == MagHubConfigMode.Magneto) || url.StartsWith(MagHubConfigUrl.ENABLE_CONTROLLER_COMMAND, StringComparison.Ordinal);
         }
     }
 }

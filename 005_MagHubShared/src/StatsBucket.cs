@@ -41,26 +41,26 @@ namespace MagHubShared
 
         public StatsBucket GetCurrentBucket()
         {
-            long num = bucketFromDateTime();
+            long currentBucketNumber = bucketFromDateTime();
             // The unlocked check avoids taking the lock while the bucket is unchanged. The check
             // is repeated under the lock so that two threads crossing a boundary still create only
             // one bucket.
-            if (num > bucketNumber)
+            if (currentBucketNumber > bucketNumber)
             {
                 lock (syncObj)
                 {
-                    if (num > bucketNumber)
+                    if (currentBucketNumber > bucketNumber)
                     {
-                        if (!statBuckets.TryGetValue(num, out StatsBucket bucket))
+                        if (!statBuckets.TryGetValue(currentBucketNumber, out StatsBucket bucket))
                         {
                             bucket = new StatsBucket
                             {
-                                BucketTime = new DateTime((num + initialTimeBucketOffset) * BucketSize.Ticks)
+                                BucketTime = new DateTime((currentBucketNumber + initialTimeBucketOffset) * BucketSize.Ticks)
                             };
-                            statBuckets[num] = bucket;
+                            statBuckets[currentBucketNumber] = bucket;
                         }
                         curBucket = bucket;
-                        bucketNumber = num;
+                        bucketNumber = currentBucketNumber;
                     }
                 }
             }
