@@ -57,7 +57,7 @@ namespace ScreenResources
                 if (path.Equals(r, StringComparison.OrdinalIgnoreCase)) {
                     // we have a match, return this resource Stream
                     var stream = Assembly.GetManifestResourceStream(EmbeddedPrefix + r);
-                    if (stream == null & throwIfNotFound)
+                    if (stream == null && throwIfNotFound)
                         throw new Exception("Resource not found for: " + path);
                     return stream;
                 }

@@ -107,7 +107,7 @@ namespace Remoting
                 _client.ConnectAsync(_host, _port).GetAwaiter().GetResult();
                 _clientStream = _client.GetStream();
             }
-            catch (System.Net.Sockets.SocketException e)
+            catch (SocketException)
             {
                 Disconnect(true);
                 throw;
@@ -153,7 +153,7 @@ namespace Remoting
                 }
                 return await _handshakeTaskResult.Task;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 //Cached TCP clients might have a expired/closed/invalid connection. Communicate back to calling context that
                 // the connection is invalid and should be removed from cache. That's why rethrow here
