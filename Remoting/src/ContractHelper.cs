@@ -25,7 +25,7 @@ namespace Remoting
 
     public class ContractHelper
     {
-        private Dictionary<string, Type> _registerdTypes;
+        private Dictionary<string, Type> _registeredTypes;
         private Dictionary<int, VersionInfo> _versions;
         private Dictionary<Type, Type> _subTypes;
 
@@ -64,7 +64,7 @@ namespace Remoting
         {
             _subTypes = new Dictionary<Type, Type>();
             _versions = new Dictionary<int, VersionInfo>();
-            _registerdTypes = new Dictionary<string, Type>();
+            _registeredTypes = new Dictionary<string, Type>();
             var interfaceNamesHighestVersion = new Dictionary<string, InterfaceVersion>();
 
             List<Assembly> scannedAssemblies = new List<Assembly>();
@@ -108,9 +108,9 @@ namespace Remoting
                 if (attrContractType != null)
                 {
                     var key = attrContractType.Version + "_" + contract.Name;
-                    if (!_registerdTypes.ContainsKey(key))
+                    if (!_registeredTypes.ContainsKey(key))
                     {
-                        _registerdTypes.Add(key, contract);
+                        _registeredTypes.Add(key, contract);
                     }
 
                     VersionInfo versionInfo = null;
@@ -145,10 +145,10 @@ namespace Remoting
                     if (ifaceVersion.Version < versionInfo.Version)
                     {
                         versionInfo.Types.Add(ifaceVersion.Type);
-                        _registerdTypes[versionInfo.Version + "_" + ifaceKVP.Key] = ifaceVersion.Type;
+                        _registeredTypes[versionInfo.Version + "_" + ifaceKVP.Key] = ifaceVersion.Type;
                     }
                 }
-                versionInfo.Serializer = new Serializer(versionInfo, _subTypes, _registerdTypes, surrogateClasses);
+                versionInfo.Serializer = new Serializer(versionInfo, _subTypes, _registeredTypes, surrogateClasses);
             }
         }
 
@@ -161,7 +161,7 @@ namespace Remoting
                 {
                     versionInfo = new VersionInfo();
                     versionInfo.Version = version;
-                    versionInfo.Serializer = new Serializer(versionInfo, null, _registerdTypes, null);
+                    versionInfo.Serializer = new Serializer(versionInfo, null, _registeredTypes, null);
                 }
                 else
                     throw new Exception("Serializer not found for API Version: " + version);
@@ -175,12 +175,12 @@ namespace Remoting
             if (attrContractType != null)
             {
                 var key = attrContractType.Version + "_" + type.Name;
-                if (!_registerdTypes.ContainsKey(key))
+                if (!_registeredTypes.ContainsKey(key))
                 {
-                    _registerdTypes.Add(key, type);
+                    _registeredTypes.Add(key, type);
                 }
                 else
-                    _registerdTypes[key] = type;
+                    _registeredTypes[key] = type;
             }
         }
     }

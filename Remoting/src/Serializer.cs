@@ -18,14 +18,14 @@ namespace Remoting
         private RuntimeTypeModel _model;
         private Dictionary<Type, Type> _constructToInterfaceMap;
         private Dictionary<Type, Type> _surrogateCheckMap = new Dictionary<Type, Type>();
-        private Dictionary<string, Type> _registerdTypes;
+        private Dictionary<string, Type> _registeredTypes;
 
         public delegate void BeforeSerialization();
         public BeforeSerialization OnBeforeSerialization;
 
-        public Serializer(VersionInfo versionInfo, Dictionary<Type, Type> subTypes, Dictionary<string, Type> registerdTypes, IEnumerable<Type> surrogateTypes)
+        public Serializer(VersionInfo versionInfo, Dictionary<Type, Type> subTypes, Dictionary<string, Type> registeredTypes, IEnumerable<Type> surrogateTypes)
         {
-            _registerdTypes = registerdTypes;
+            _registeredTypes = registeredTypes;
             _model = RuntimeTypeModel.Create();
             _model.AllowParseableTypes = true;
             _constructToInterfaceMap = new Dictionary<Type, Type>();
@@ -91,7 +91,7 @@ namespace Remoting
             }
             var versionedTypeName = version.ToString() + "_" + typeName;
             Type type = null;
-            _registerdTypes?.TryGetValue(versionedTypeName, out type);
+            _registeredTypes?.TryGetValue(versionedTypeName, out type);
             if (arrayMarkerIndex > 0 && type != null)
             {
                 type = Array.CreateInstance(type, 0).GetType();
