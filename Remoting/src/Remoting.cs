@@ -461,15 +461,15 @@ namespace Remoting
 
 				cancelRegistration = cancelToken.Register(() =>
 				{
+					if (!waitableMsg.IsComplete) {
+						waitableMsg.SetCancelled();
+					}
 					_transport.SendMessageAsync(new Message {
 						Type = MessageType.CancelInvoke,
 						MessageID = message.MessageID,
 						Contract = message.Contract,
 						FunctionName = message.FunctionName,
 					});
-					if (!waitableMsg.IsComplete) {
-						waitableMsg.SetCancelled();
-					}
 				});
 			}
 
